@@ -1,0 +1,46 @@
+using System.Windows;
+using Toolbox.Installer.Common;
+
+namespace Toolbox.Installer;
+
+/// <summary>
+/// Text and flags bound by the start page.
+/// </summary>
+public class StartInstallPageViewModel : MainLayoutViewModel
+{
+  private bool _showingUserAgreement;
+  private bool _allowedToSendStatistics;
+
+  public string MainContentText { get; }
+
+  public string SecondaryContentText { get; }
+  
+  public bool ShowingUserAgreement
+  {
+    get => _showingUserAgreement;
+    set => SetField(ref _showingUserAgreement, value);
+  }
+
+  public bool AllowedToSendStatistics
+  {
+    get => _allowedToSendStatistics;
+    set => SetField(ref _allowedToSendStatistics, value);
+  }
+
+  /// <summary>
+  /// StartInstallPage parses MainContentText for '_' link markers, so any text set here must pair
+  /// its underscores.
+  /// </summary>
+  public StartInstallPageViewModel(bool showingUserAgreement = false)
+  {
+    WindowHeaderText = Resources.WindowHeader_Toolbox_App_Installer;
+    _showingUserAgreement = showingUserAgreement;
+    HeaderText = Resources.StartInstallPageViewModel_Welcome_to__0__Setup;
+    DescriptionText = string.Empty;
+    NextButtonText = Resources.StartInstallPageViewModel_Install;
+    MainContentText = "";
+    SecondaryContentText = "";
+    SecondaryContentVisibility = Visibility.Collapsed;
+    LogoVisibility = Visibility.Visible;
+  }
+}
