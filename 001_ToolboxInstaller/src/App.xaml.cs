@@ -6,6 +6,10 @@ using Toolbox.Installer.Common;
 
 namespace Toolbox.Installer;
 
+/// <summary>
+/// Interaction logic for App.xaml
+/// This is also the entry point of the app
+/// </summary>
 public partial class App : ApplicationBase
 {
   /// <summary>
@@ -18,11 +22,21 @@ public partial class App : ApplicationBase
     InjectCustomResourceManager<Resources>("Toolbox.Installer");
     InjectCustomResourceManager<CommonResources>("Toolbox.Installer.Common.CommonResources");
 
+    // Any command-line argument selects console mode. No window is created, and the app shuts down
+    // once the command returns. If the command throws, the failure is logged and the exit code is 1.
     var args = Arguments;
     if (args is { Count: > 0 })
     {
-      RunAsConsoleApplication(args);
-      Shutdown(0);
+      try
+      {
+        RunAsConsoleApplication(args);
+        Shutdown(0);
+      }
+      catch (Exception exception)
+      {
+        Log.Error(exception, "Command failed");
+        Shutdown(1);
+      }
     }
     else
     {
@@ -51,6 +65,8 @@ public partial class App : ApplicationBase
       // startup until it ends and rethrows any failure wrapped in an AggregateException.
       var toolboxStartParams = new ToolboxStartParams(false, null);
       var extractor = new ExtractProgressViewModel(toolboxStartParams);
+      // Extract runs on a pool thread so that its awaits do not try to resume on the UI thread
+      // that Wait is blocking. Wait wraps any failure in an AggregateException.
       Task.Run(async () => await extractor.Extract(extractDir, () => new NullProgressTracker())).Wait();
 
       Log.Information($"Successfully extracted to '{extractDir}'");

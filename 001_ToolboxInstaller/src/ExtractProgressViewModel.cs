@@ -14,6 +14,8 @@ namespace Toolbox.Installer;
 /// Drives the install: stop running copies, extract, register, then optionally launch. _stage
 /// records the last completed step, so a repeated FinishedAsync call resumes after it instead of
 /// redoing earlier steps.
+/// This progress page stops running instances, swaps in the freshly extracted app, registers the
+/// uninstaller and start-menu entry, and can launch the app.
 /// </summary>
 public sealed class ExtractProgressViewModel : ProgressViewModel
 {
@@ -54,6 +56,8 @@ public sealed class ExtractProgressViewModel : ProgressViewModel
     {
       // Running copies are stopped first because extraction replaces the folder they run from. A
       // failed kill only logs a warning.
+      // Running instances can hold files in the install folder open, so they are stopped first. A
+      // failure is only logged, since processes of other users may be out of reach.
       var processName = "jetbrains-toolbox";
       if (!OsUtil.TryKillProcesses(processName))
         Log.Warning($"Failed to kill all '{processName}' processes, will continue assuming they are running under diffreent user");
@@ -78,6 +82,8 @@ public sealed class ExtractProgressViewModel : ProgressViewModel
     {
       // The environment variable overrides the default, which is true only for interactive
       // installs.
+      // An environment variable overrides the default. The default is true only when Install was
+      // clicked in the visible UI.
       var start = GetEnvVarBoolean(StartToolboxEnvVar, _toolboxToolboxStartParams.IsStartedAutomatically);
       Log.Information($"Autostart={start}");
       if (start)
@@ -89,6 +95,8 @@ public sealed class ExtractProgressViewModel : ProgressViewModel
   [Localizable(false)]
   private static bool GetEnvVarBoolean(string envVar, bool defaultValue)
   {
+    // Accepts "0", "1", or a case-insensitive "true"/"false". An unset or unparseable value falls
+    // back to the default.
     var value = Environment.GetEnvironmentVariable(envVar);
     if (value == null)
       return defaultValue;
@@ -110,6 +118,9 @@ public sealed class ExtractProgressViewModel : ProgressViewModel
   /// Builds the install in destDir + ".tmp" (e.g. "C:\X\app" is built in "C:\X\app.tmp") and
   /// replaces destDir only after everything is unpacked. A failure or cancel during unpacking
   /// leaves the existing folder as it was.
+  /// The app is built in a sibling folder first, e.g. C:\X\App.tmp for C:\X\App. The old install
+  /// is deleted only after the new copy is complete, and cancelling before the delete leaves it
+  /// in place.
   /// </summary>
   public async Task Extract(string destDir, Func<IProgressTracker> progressTracker)
   {
@@ -127,6 +138,7 @@ public sealed class ExtractProgressViewModel : ProgressViewModel
     Cts.Token.ThrowIfCancellationRequested();
 
     Log.Information($"Moving '{tmpDestDir}' -> '{destDir}'");
+    // Directory.Move throws if destDir still exists, so the delete just above must come first.
     Directory.Move(tmpDestDir, destDir);
     Log.Information($"Moved '{tmpDestDir}' -> '{destDir}'");
   }
@@ -136,6 +148,8 @@ public sealed class ExtractProgressViewModel : ProgressViewModel
     Log.Information($"Deleting'{destDir}'");
     // Clears a temp folder left by an earlier interrupted run. Otherwise CreateNew for the
     // uninstaller and the file-count check in ExtractAsync would see stale files.
+    // This clears leftovers of an interrupted run. ExtractUninstaller needs it, because
+    // FileMode.CreateNew fails when Uninstall.exe already exists.
     FileUtils.DeleteDirectoryWithContentsWithMoveAside(destDir, this);
     Log.Information($"Deleted '{destDir}'");
 
@@ -169,6 +183,7 @@ public sealed class ExtractProgressViewModel : ProgressViewModel
     // CreateNew throws if Uninstall.exe already exists, for example when the archive holds a file
     // of that name.
     using var destination = new FileStream(Path.Combine(extractDir, "Uninstall.exe"), FileMode.CreateNew, FileAccess.Write);
+    // The buffer is the size of the whole resource, so the copy needs a single buffer pass.
     await resourceStream.CopyToAsync(destination, (int)resourceStream.Length, ct);
   }
 
@@ -186,6 +201,8 @@ public sealed class ExtractProgressViewModel : ProgressViewModel
     // The value from the file replaces the one in the start params unless
     // EXTRACT_INSTALL_COMMAND_FROM_CERTIFICATE is "0" or false. If reading throws, the earlier
     // value is kept.
+    // A tag in the executable replaces the passed-in command unless the variable is "0" or
+    // "false". If extraction throws, the passed-in command stays.
     if (GetEnvVarBoolean(ExtractInstallCommandEnvVar, defaultValue: true))
     {
       try
@@ -198,9 +215,13 @@ public sealed class ExtractProgressViewModel : ProgressViewModel
       }
     }
 
+    // base64 encoded
     if (installCommand is { Length: > 0 })
     {
       Log.Debug($"Successfully extracted install command of {installCommand.Length} characters");
+      // Only the base64 alphabet passes. Arguments are joined with spaces into one command line,
+      // so this keeps out spaces and quotes that would split or change it. One bad character drops
+      // the whole command, and the app starts without it.
 
       // Only Base64 characters (A–Z, a–z, 0–9, +, /, =) are passed on, so the value holds no space
       // or quote and stays one argument. A single bad character drops the whole command.
@@ -229,6 +250,7 @@ public sealed class ExtractProgressViewModel : ProgressViewModel
     }
 
     // Arguments are joined with spaces and no quoting, e.g. "--install-command QUJD".
+    // The argument string is either empty or "--install-command <value>".
     var processStartInfo = new ProcessStartInfo(toolboxExePath, string.Join(" ", arguments))
     {
       UseShellExecute = false,
@@ -240,11 +262,12 @@ public sealed class ExtractProgressViewModel : ProgressViewModel
 
   /// <summary>
   /// Turns a count of entries into a 0–100 percentage: 25 of 200 entries gives 12.5, shown as 12%.
+  /// Maps entry counts to percent; for example, 50 of 200 entries gives 25.
   /// </summary>
   private class ExtractProgressTracker : IProgressTracker
   {
-    private readonly string _previousName = "";
-    private readonly int _previousValue;
+    private string _previousName = "";
+    private long _previousValue;
     private readonly ProgressViewModel _progress;
     private long _maxValue;
 
@@ -266,6 +289,8 @@ public sealed class ExtractProgressViewModel : ProgressViewModel
 
     private void UpdateProgress(string name, long value)
     {
+      _previousName = name;
+      _previousValue = value;
       var progress = 100.0 * value / _maxValue;
       _progress.Progress = progress;
       _progress.Status = string.Format(Resources.ExtractProgressTracker_OnProgress_Extracting__0____1_0_0__, name, (int)progress);

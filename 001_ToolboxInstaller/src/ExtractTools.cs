@@ -17,6 +17,10 @@ public static class ExtractTools
 {
   private static readonly TimeSpan RetryTimeout = TimeSpan.FromSeconds(30.0);
 
+  /// <summary>
+  /// Extracts every entry of an embedded zip resource under destination, reporting one step per
+  /// entry. It then checks the result on disk.
+  /// </summary>
   public static async Task ExtractAsync([Localizable(false)] string url, string destination, Func<IProgressTracker> extractTracker, CancellationToken ct)
   {
     var progressTracker = extractTracker.Invoke();
@@ -39,12 +43,14 @@ public static class ExtractTools
 
       // Folder entries end in a separator, so their file name is empty and they only create a
       // folder. They count toward progress but not toward numberOfFiles.
+      //check if the last char is a slash: https://support.microsoft.com/en-ca/help/313075/how-to-use-the-ziparchive-class-to-compress-and-decompress-folders-th
       if (Path.GetFileName(entryDestination).Length == 0)
       {
         Directory.CreateDirectory(entryDestination);
       }
       else
       {
+        // Parents are created explicitly because an archive need not list its folders as entries.
         Directory.CreateDirectory(Path.GetDirectoryName(entryDestination) ?? throw new InvalidOperationException("Failed to get directory name for entry " + entryDestination));
         progressTracker.OnProgress(entry.Name);
         await ExtractEntryWithRetriesAsync(entry, entryDestination, ct);
@@ -56,6 +62,9 @@ public static class ExtractTools
 
     // Each file entry must yield exactly one file under destination. Any extra or missing file,
     // including leftovers already in the folder, fails with an IOException.
+    // Only file entries are counted, so destination must start empty. For example, 120 entries
+    // with 20 folders means 100 files are expected. Leftover files or duplicate entry paths make
+    // the counts differ.
     var filesInDirectoryAfterExtraction = FileUtils.GetNumberOfFilesInDirectoryRecursive(destination);
     if (filesInDirectoryAfterExtraction != numberOfFiles)
       throw new IOException("Invalid number of files in directory '" + destination + "'\nafter extracting " + url + ".\n" + $"Counted files in archive: {numberOfFiles}\n" + $"Files in directory after extraction: {filesInDirectoryAfterExtraction}");

@@ -1,5 +1,6 @@
+using System;
+using System.Collections.Generic;
 using System.Threading.Tasks;
-using System.Windows;
 using System.Windows.Controls;
 using Toolbox.Installer.Common;
 
@@ -7,13 +8,13 @@ namespace Toolbox.Installer;
 
 public partial class MainWindow : MainWindowBase
 {
-  private readonly string _installCommand;
+  private readonly string? _installCommand;
 
   protected override Grid InnerGrid => Grid;
 
-  public MainWindow(bool isSilent, bool showUi, string installCommand) : base(isSilent, showUi)
+  public MainWindow(bool isSilent, bool showUi, string? installCommand) : base(isSilent, showUi)
   {
-    ViewModel.Title = Resources.MainWindow_JetBrains_Toolbox_Setup;
+    ViewModel.Title = Toolbox.Installer.Resources.MainWindow_JetBrains_Toolbox_Setup;
     _installCommand = installCommand;
     InitializeComponent();
   }
@@ -21,12 +22,34 @@ public partial class MainWindow : MainWindowBase
   /// <summary>
   /// Pages run in order: the start page completes with the start params, which then drive the
   /// progress page. In silent mode the start page completes as soon as it is built.
+  /// The start page yields the parameters that configure the extraction page, so the order is
+  /// fixed.
   /// </summary>
   protected override async Task ShowPages()
   {
-    var startInstallPage = new StartInstallPage(IsSilent, _installCommand);
-    var installParams = await ShowPage(() => startInstallPage.FinishedAsync(), () => startInstallPage);
-    var progressViewModel = new ExtractProgressViewModel(installParams);
-    await ShowPage(() => progressViewModel.FinishedAsync(), () => new ProgressPage(progressViewModel));
+    try
+    {
+      var startInstallPage = new StartInstallPage(IsSilent, _installCommand);
+      var installParams = await ShowPage(() => startInstallPage.FinishedAsync(), () => startInstallPage);
+      HandleCurrentExceptions(null);
+      var progressViewModel = new ExtractProgressViewModel(installParams);
+      await ShowPage(() => progressViewModel.FinishedAsync(), () => new ProgressPage(progressViewModel));
+      HandleCurrentExceptions(null);
+      Log.Information("Done showing pages");
+    }
+    catch (Exception e)
+    {
+      // Failures from either page are unwrapped when they come as an AggregateException. The
+      // window closes in every case.
+      var aggregateException = e as AggregateException;
+      IReadOnlyCollection<Exception>? exceptions = aggregateException?.InnerExceptions;
+      exceptions ??= new List<Exception> { e };
+      HandleCurrentExceptions(exceptions);
+    }
+    finally
+    {
+      Log.Information("Closing main window");
+      Close();
+    }
   }
 }

@@ -7,15 +7,22 @@ using System.Windows.Media;
 
 namespace Toolbox.Installer;
 
+/// <summary>
+/// Interaction logic for StartInstallPage.xaml
+/// </summary>
 public partial class StartInstallPage : UserControl
 {
   private readonly bool _isSilent;
-  private readonly string _installCommand;
+  private readonly string? _installCommand;
+  /// <summary>
+  /// This is completed once, by the button or by silent mode. SetResult throws if it is called a
+  /// second time.
+  /// </summary>
   private readonly TaskCompletionSource<ToolboxStartParams> _install = new();
 
   public StartInstallPageViewModel ViewModel { get; } = new(false);
 
-  public StartInstallPage(bool isSilent, string installCommand)
+  public StartInstallPage(bool isSilent, string? installCommand)
   {
     _isSilent = isSilent;
     _installCommand = installCommand;
@@ -23,6 +30,8 @@ public partial class StartInstallPage : UserControl
 
     // Silent mode completes the page from the constructor with no click. The TaskCompletionSource
     // can be completed only once.
+    // In silent mode the page completes inside the constructor, so FinishedAsync returns an
+    // already completed task.
     if (isSilent)
       InstallButton_OnClick(this, new RoutedEventArgs());
   }
@@ -32,6 +41,7 @@ public partial class StartInstallPage : UserControl
   private void InstallButton_OnClick(object sender, RoutedEventArgs e)
   {
     // Auto-start is on only for interactive installs.
+    // Autostart defaults to true only when a user clicked Install.
     var startParams = new ToolboxStartParams(!_isSilent, _installCommand);
     _install.SetResult(startParams);
   }
@@ -47,6 +57,7 @@ public partial class StartInstallPage : UserControl
     textBlock.Inlines.Clear();
     var mainContentText = ViewModel.MainContentText;
 
+    // Toggled before the first part, so the text starts with a plain part.
     var isLink = true;
     for (int offset = 0; offset < mainContentText.Length; offset++)
     {
@@ -54,6 +65,7 @@ public partial class StartInstallPage : UserControl
       var linkEnd = mainContentText.IndexOf('_', offset);
       if (linkEnd == -1)
       {
+        // The text ended inside a link part, so the closing marker is missing.
         if (isLink)
           throw new InvalidOperationException("No ending link marker in text " + mainContentText);
 

@@ -5,6 +5,9 @@ namespace Toolbox.Installer;
 
 /// <summary>
 /// Text and flags bound by the start page.
+/// Start page of the installer. The main and secondary texts are always empty here, and the
+/// secondary area is collapsed, so the page shows only the header, the logo and the install
+/// button.
 /// </summary>
 public class StartInstallPageViewModel : MainLayoutViewModel
 {
@@ -30,6 +33,8 @@ public class StartInstallPageViewModel : MainLayoutViewModel
   /// <summary>
   /// StartInstallPage parses MainContentText for '_' link markers, so any text set here must pair
   /// its underscores.
+  /// The flag is written straight to the field so that no change notification is raised before
+  /// any view is bound.
   /// </summary>
   public StartInstallPageViewModel(bool showingUserAgreement = false)
   {

@@ -13,7 +13,7 @@ public partial class MainWindow
 {
     public MainWindow(bool isSilent, bool showUi) : base(isSilent, showUi)
     {
-        ViewModel.Title = Resources.WindowHeader_Toolbox_App_Uninstaller;
+        ViewModel.Title = Toolbox.Uninstaller.Resources.WindowHeader_Toolbox_App_Uninstaller;
         InitializeComponent();
     }
 

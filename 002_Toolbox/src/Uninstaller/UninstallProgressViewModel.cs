@@ -3,7 +3,6 @@ using System.IO;
 using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows;
-using Serilog;
 using Toolbox.Installer.Common;
 
 namespace Toolbox.Uninstaller;

@@ -12,13 +12,25 @@ using Microsoft.Win32;
 
 namespace Toolbox.Installer.Common;
 
+/// <summary>
+/// WPF application base that parses installer switches, sets up logging and crash capture, and
+/// resolves assemblies embedded as manifest resources.
+/// </summary>
 public class ApplicationBase : Application
 {
   private List<string> _arguments = [];
   private bool _showUi = true;
   private bool _isSilent;
   private string? _installCommand;
+  /// <summary>
+  /// Crashes caught by the global handlers are collected here rather than ending the process,
+  /// so callers can inspect them later.
+  /// </summary>
   public static readonly ConcurrentBag<Exception> UnhandledExceptions = new();
+  /// <summary>
+  /// Full path of the current log file, set only once the logger is configured; it stays null
+  /// if logging setup failed.
+  /// </summary>
   public static volatile string? LogFile;
 
   public IReadOnlyList<string> Arguments => _arguments;
@@ -37,9 +49,12 @@ public class ApplicationBase : Application
   {
     base.OnStartup(e);
 
+    // Hooked before logging starts so that Serilog and other embedded assemblies can load
+    // from resources on their first use.
     AppDomain.CurrentDomain.AssemblyResolve += OnResolveAssembly;
 
     InitializeLogging();
+    // Runs after logging is set up because argument parsing writes to the log.
     InitializeStartupArguments(e);
   }
 
@@ -47,6 +62,7 @@ public class ApplicationBase : Application
   /// Overwrites the private static resourceMan field of a generated resource class T. Its getter
   /// only builds a default manager while that field is null, so later lookups use the embedded
   /// manager.
+  /// If T has no such field, SetValue throws on null.
   /// </summary>
   protected static void InjectCustomResourceManager<T>(string resourcePrefix)
   {
@@ -57,6 +73,10 @@ public class ApplicationBase : Application
     resourceManField.SetValue(null, resourceMan);
   }
 
+  /// <summary>
+  /// Sets the silent, headless and install-command options from the command line; the
+  /// arguments that are not recognised stay in Arguments.
+  /// </summary>
   private void InitializeStartupArguments(StartupEventArgs e)
   {
     // args is both the list published through Arguments and the list trimmed below, so Arguments
@@ -82,12 +102,16 @@ public class ApplicationBase : Application
         _isSilent = true;
         args.Remove(arg);
       }
+      // Headless also implies silent, so "/headless" alone gives IsSilent == true and
+      // ShowUi == false.
       else if (arg.Equals("/headless", StringComparison.OrdinalIgnoreCase))
       {
         _showUi = false;
         _isSilent = true;
         args.Remove(arg);
       }
+      // Unlike the other switches, the prefix check is case-sensitive; "/IC=foo" gives
+      // InstallCommand "foo". If it appears more than once, the last value wins.
       else if (arg.StartsWith("/IC="))
       {
         _installCommand = arg[4..];
@@ -108,6 +132,10 @@ public class ApplicationBase : Application
     Log.Information($@"Running in the {appMode} mode");
   }
 
+  /// <summary>
+  /// Any failure while setting up logging shows the error dialog and exits with code 1, so
+  /// the handlers below are only registered once logging works.
+  /// </summary>
   private void InitializeLogging()
   {
     try
@@ -115,6 +143,8 @@ public class ApplicationBase : Application
       string logDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "JetBrains", "Toolbox", "logs");
       Directory.CreateDirectory(logDirectory);
 
+      // A timestamped name gives each run its own file, for example
+      // installer-20240101-120000.000.txt.
       // Milliseconds in the name keep two runs in the same second from sharing a file.
       var logFile = Path.Combine(logDirectory, $@"installer-{DateTime.Now:yyyyMMdd-HHmmss.fff}.txt");
       Log.Initialize(logFile);
@@ -123,6 +153,7 @@ public class ApplicationBase : Application
 
       // Deletes *.txt logs older than 14 days, but startup waits at most 500 ms for it. A failure
       // reported within that wait lands in the catch below and ends the process.
+      // Delete log files older than 2 weeks
       Task.WaitAll(
         FileUtils.DeleteOldFiles(logDirectory, "*.txt", TimeSpan.FromDays(14)),
         TimeSpan.FromMilliseconds(500)
@@ -186,11 +217,17 @@ public class ApplicationBase : Application
     }
     catch (Exception)
     {
+      /* ignored */
     }
 
     Log.Information($"Toolbox Installer ver {Assembly.GetExecutingAssembly().GetName().Version} PID {Process.GetCurrentProcess().Id} on {osVer} ");
   }
 
+  /// <summary>
+  /// Loads a requested assembly from a manifest resource named "&lt;Name&gt;.dll", or
+  /// "&lt;culture&gt;\&lt;Name&gt;.dll" for satellite assemblies. Returning null lets normal
+  /// probing continue.
+  /// </summary>
   private static Assembly? OnResolveAssembly(object? sender, ResolveEventArgs args)
   {
     var executingAssembly = Assembly.GetExecutingAssembly();

@@ -7,6 +7,9 @@ namespace Toolbox.Installer.Common;
 /// <summary>
 /// Looks for translations embedded as "{BaseName}.Resources.{culture}.resources" in the main
 /// assembly, and falls back to the stock lookup when none is found.
+/// A ResourceManager that first looks for
+/// "&lt;BaseName&gt;.Resources.&lt;culture&gt;.resources" embedded in the main assembly, and
+/// falls back to the standard lookup when none is found.
 /// </summary>
 internal class EmbeddedLocalizationResourceManager : ResourceManager
 {
@@ -17,6 +20,8 @@ internal class EmbeddedLocalizationResourceManager : ResourceManager
   protected override ResourceSet? InternalGetResourceSet(CultureInfo culture, bool createIfNotExists, bool tryParents)
   {
     // The base lookup only runs when no embedded set was found.
+    // The parent-culture walk is done only when the caller allows fallback; otherwise only
+    // the exact culture is tried.
     var set = tryParents ? LookupWithFallback(culture) : Lookup(culture);
     if (set != null)
       return set;
@@ -30,6 +35,8 @@ internal class EmbeddedLocalizationResourceManager : ResourceManager
     var currentCulture = culture;
     // Walks the parents, e.g. de-DE, then de, and stops before the invariant culture, which is
     // left to the base manager.
+    // Walks up the culture chain, for example de-AT, then de, stopping before the
+    // invariant culture. The invariant case is left to the base implementation.
     while (!Equals(currentCulture, CultureInfo.InvariantCulture))
     {
       var resourceSet = Lookup(currentCulture);
@@ -52,6 +59,8 @@ internal class EmbeddedLocalizationResourceManager : ResourceManager
     var resourceFileName = $"{BaseName}.Resources.{culture.Name}.resources";
     Log.Information($"Looking for resource file {resourceFileName}");
     using var mainAssemblyResourceStream = MainAssembly.GetManifestResourceStream(resourceFileName);
+    // ResourceSet reads its entries in the constructor, so disposing the stream afterwards
+    // is fine.
     if (mainAssemblyResourceStream != null)
     {
       Log.Information($"Reading embedded resources from {resourceFileName}");

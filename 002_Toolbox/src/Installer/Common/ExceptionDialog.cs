@@ -3,13 +3,21 @@ using System.Diagnostics;
 
 namespace Toolbox.Installer.Common;
 
+/// <summary>
+/// Error dialog used for fatal installer failures.
+/// </summary>
 public static class ExceptionDialog
 {
   public const string DoNotShowExceptionDialogEnvVar = "TOOLBOX_INSTALLER_TEST_DO_NOT_SHOW_EXCEPTION_DIALOG";
 
+  /// <summary>
+  /// logFile may be null; the footer link to the log is then left out.
+  /// </summary>
   public static void Show(Exception exception, string? logFile)
   {
     // Only the exact value "1" suppresses the dialog.
+    // Setting this environment variable to "1" suppresses the modal dialog so that
+    // automated tests do not block.
     if (Environment.GetEnvironmentVariable(DoNotShowExceptionDialogEnvVar) == "1")
     {
       // This environment variable is added to avoid exception dialog opening to not block unit tests which are executed as part of a build pipeline.
@@ -31,6 +39,8 @@ public static class ExceptionDialog
 
       footerText: footer,
 
+      // Any hyperlink click, including the support link, opens Explorer with the log file
+      // selected. Failures to start it are ignored.
       extraButtonCommand: logFile != null ? _ =>
       {
         try
