@@ -35,7 +35,7 @@ public class ErrorViewModel : MainLayoutViewModel
 
   private ICommand _openSupportUrlCommand = new SimpleDelegateCommand(_ => Process.Start(new ProcessStartInfo
   {
-    FileName = "https://support.example",
+    FileName = Constants.SupportURL,
     UseShellExecute = true
   }));
 

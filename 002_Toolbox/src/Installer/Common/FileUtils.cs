@@ -189,7 +189,7 @@ namespace Toolbox.Installer.Common
             }
             
             // The total is taken after the preserved root has been removed, so it matches the
-            // number of UpdateProgress calls and progress reaches 1.0.
+            // number of UpdateProgress calls and progress reaches 100, like the extraction's.
             int totalToDeleteCount = items.Values.Sum(v => v.Count);
             int deletedCount = 0;
 
@@ -197,7 +197,7 @@ namespace Toolbox.Installer.Common
             {
                 deletedCount++;
                 progress.Status = string.Format(CommonResources.FileUtils_DeleteDirectoryWithContents_Deleting__0_, currentPath);
-                progress.Progress = deletedCount / (totalToDeleteCount * 1.0);
+                progress.Progress = 100.0 * deletedCount / totalToDeleteCount;
             }
 
             progress.Progress = 0;
