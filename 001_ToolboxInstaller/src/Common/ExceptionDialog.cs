@@ -36,16 +36,17 @@ namespace Toolbox.Installer.Common
         // Explorer with that file selected.
         dlg.FooterText += $"\nAttach a log file from <a href=\"{new Uri(logFile).AbsoluteUri}\">{logFile}</a>";
       }
-      // Any hyperlink in the dialog, including the support link, runs this handler. Failures to
-      // start Explorer are ignored.
-      dlg.HyperlinkClick += (_, _) =>
+      // Every hyperlink in the dialog runs this handler: the log link opens Explorer with the log
+      // file selected, any other link (the support link) opens in the browser. Failures are ignored.
+      dlg.HyperlinkClick += (_, args) =>
       {
         try
         {
+          var isLogLink = logFile != null && args.LinkText == new Uri(logFile).AbsoluteUri;
           Process.Start(new ProcessStartInfo
           {
-            FileName = "explorer.exe",
-            Arguments = "/select,\"" + logFile + "\"",
+            FileName = isLogLink ? "explorer.exe" : args.LinkText,
+            Arguments = isLogLink ? "/select,\"" + logFile + "\"" : "",
             UseShellExecute = true
           });
         }

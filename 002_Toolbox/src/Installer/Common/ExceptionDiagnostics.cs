@@ -79,8 +79,9 @@ public static class ExceptionDiagnostics
   }
 
   /// <summary>
-  /// Returns null when the folder looks writable, otherwise a readable reason. The cheap read-only
-  /// attribute check runs before the real write test.
+  /// Returns null when the folder looks writable, otherwise a readable reason. Windows ignores a
+  /// folder's read-only attribute when writing (it marks customized folders), so only a failed
+  /// write test reports it.
   /// </summary>
   private static string? ProbeWriteAccess(string? dir)
   {
@@ -92,10 +93,6 @@ public static class ExceptionDiagnostics
       if (!Directory.Exists(dir))
         return $"The target folder '{dir}' does not exist and cannot be created by the current user.";
 
-      var attrs = new DirectoryInfo(dir).Attributes;
-      if (attrs.HasFlag(FileAttributes.ReadOnly))
-        return $"The target folder '{dir}' is marked as read-only.";
-
       // A unique empty file, ".tbx-write-probe-" plus 32 hex digits, is created and deleted at
       // once.
       var probe = Path.Combine(dir, $".tbx-write-probe-{Guid.NewGuid():N}");
@@ -103,6 +100,10 @@ public static class ExceptionDiagnostics
       File.Delete(probe);
 
       return null;
+    }
+    catch (UnauthorizedAccessException) when (new DirectoryInfo(dir).Attributes.HasFlag(FileAttributes.ReadOnly))
+    {
+      return $"The target folder '{dir}' is marked as read-only.";
     }
     catch (UnauthorizedAccessException)
     {

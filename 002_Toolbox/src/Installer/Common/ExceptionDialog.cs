@@ -31,7 +31,7 @@ public static class ExceptionDialog
     }
 
     NativeTaskDialog.Show("JetBrains Toolbox Error",
-      "The application has performed an illegal action.\n" + $"Contact support at <a href=\"https://support.example\">https://support.example</a>\n\n" +
+      "The application has performed an illegal action.\n" + $"Contact support at <a href=\"{Constants.SupportURL}\">{Constants.SupportURL}</a>\n\n" +
       $"{exception.Message}",
 
       extraButtonText: "Show Exception StackTrace",
@@ -39,22 +39,23 @@ public static class ExceptionDialog
 
       footerText: footer,
 
-      // Any hyperlink click, including the support link, opens Explorer with the log file
-      // selected. Failures to start it are ignored.
-      extraButtonCommand: logFile != null ? _ =>
+      // A click on the log link opens Explorer with the log file selected, any other link (the
+      // support link) opens in the browser. Failures to start them are ignored.
+      extraButtonCommand: link =>
       {
         try
         {
+          var isLogLink = logFile != null && link == new Uri(logFile).AbsoluteUri;
           Process.Start(new ProcessStartInfo
           {
-            FileName = "explorer.exe",
-            Arguments = "/select,\"" + logFile + "\"",
+            FileName = isLogLink ? "explorer.exe" : link,
+            Arguments = isLogLink ? "/select,\"" + logFile + "\"" : "",
             UseShellExecute = true
           });
         }
         catch
         {
         }
-      } : null);
+      });
   }
 }
