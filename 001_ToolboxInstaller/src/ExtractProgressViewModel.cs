@@ -27,8 +27,8 @@ public sealed class ExtractProgressViewModel : ProgressViewModel
     Finished = 3,
   }
 
-  private readonly ToolboxStartParams _toolboxToolboxStartParams;
-  private ExtractProgressViewModel.InstallStage _stage;
+  private readonly ToolboxStartParams _toolboxStartParams;
+  private InstallStage _stage;
 
   public const string StartToolboxEnvVar = "START_JETBRAINS_TOOLBOX_AFTER_INSTALL";
   public const string ExtractInstallCommandEnvVar = "EXTRACT_INSTALL_COMMAND_FROM_CERTIFICATE";
@@ -38,16 +38,16 @@ public sealed class ExtractProgressViewModel : ProgressViewModel
 
   private static readonly string _extractDir = FileUtils.GetInstallPath();
 
-  private static readonly string _toolboxExePath = Path.Combine(_extractDir, "jetbrains-toolbox.exe");
+  private static readonly string _toolboxExePath = Path.Combine(_extractDir, Constants.BinaryName);
 
-  public ExtractProgressViewModel(ToolboxStartParams toolboxToolboxStartParams)
+  public ExtractProgressViewModel(ToolboxStartParams toolboxStartParams)
     : base(Resources.WindowHeader_Toolbox_App_Installer)
   {
-    _toolboxToolboxStartParams = toolboxToolboxStartParams;
+    _toolboxStartParams = toolboxStartParams;
     HeaderText = Resources.StartInstallPageViewModel_Welcome_to__0__Setup;
     IsIndeterminate = true;
     Progress = 0.0;
-    Status = string.Format(Resources.ExtractProgressViewModel_Killing__0__processes, "jetbrains-toolbox.exe");
+    Status = string.Format(Resources.ExtractProgressViewModel_Killing__0__processes, Constants.BinaryName);
   }
 
   public override async Task FinishedAsync()
@@ -58,7 +58,7 @@ public sealed class ExtractProgressViewModel : ProgressViewModel
       // failed kill only logs a warning.
       // Running instances can hold files in the install folder open, so they are stopped first. A
       // failure is only logged, since processes of other users may be out of reach.
-      var processName = "jetbrains-toolbox";
+      var processName = Path.GetFileNameWithoutExtension(Constants.BinaryName);
       if (!OsUtil.TryKillProcesses(processName))
         Log.Warning($"Failed to kill all '{processName}' processes, will continue assuming they are running under diffreent user");
 
@@ -66,10 +66,10 @@ public sealed class ExtractProgressViewModel : ProgressViewModel
       await Extract(_extractDir, () => new ExtractProgressTracker(this));
       // The stage advances only after the step succeeds. A cancel or exception leaves it
       // unchanged, so that step runs again.
-      _stage = ExtractProgressViewModel.InstallStage.Extracted;
+      _stage = InstallStage.Extracted;
     }
 
-    if (_stage == ExtractProgressViewModel.InstallStage.Extracted)
+    if (_stage == InstallStage.Extracted)
     {
       RegistryIntegration.RegisterUninstaller(_extractDir);
       StartMenuIntegration.AddJetBrainsToolbox(_toolboxExePath, _extractDir);
@@ -84,7 +84,7 @@ public sealed class ExtractProgressViewModel : ProgressViewModel
       // installs.
       // An environment variable overrides the default. The default is true only when Install was
       // clicked in the visible UI.
-      var start = GetEnvVarBoolean(StartToolboxEnvVar, _toolboxToolboxStartParams.IsStartedAutomatically);
+      var start = GetEnvVarBoolean(StartToolboxEnvVar, _toolboxStartParams.IsStartedAutomatically);
       Log.Information($"Autostart={start}");
       if (start)
         StartToolbox(_toolboxExePath);
@@ -179,10 +179,10 @@ public sealed class ExtractProgressViewModel : ProgressViewModel
   private async Task ExtractUninstaller(string extractDir, CancellationToken ct)
   {
     using Stream resourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(@"data/Uninstall.exe") ??
-                            throw new InvalidOperationException(string.Format(Resources.ExtractProgressViewModel_ExtractUninstaller_Failed_to_find_embedded_resource_with_path_data__0_, (object)"Uninstall.exe"));
+                            throw new InvalidOperationException(string.Format(Resources.ExtractProgressViewModel_ExtractUninstaller_Failed_to_find_embedded_resource_with_path_data__0_, Constants.UninstallerBinaryName));
     // CreateNew throws if Uninstall.exe already exists, for example when the archive holds a file
     // of that name.
-    using var destination = new FileStream(Path.Combine(extractDir, "Uninstall.exe"), FileMode.CreateNew, FileAccess.Write);
+    using var destination = new FileStream(Path.Combine(extractDir, Constants.UninstallerBinaryName), FileMode.CreateNew, FileAccess.Write);
     // The buffer is the size of the whole resource, so the copy needs a single buffer pass.
     await resourceStream.CopyToAsync(destination, (int)resourceStream.Length, ct);
   }
@@ -197,7 +197,7 @@ public sealed class ExtractProgressViewModel : ProgressViewModel
 
     var arguments = new List<string>();
 
-    var installCommand = _toolboxToolboxStartParams.InstallCommand;
+    var installCommand = _toolboxStartParams.InstallCommand;
     // The value from the file replaces the one in the start params unless
     // EXTRACT_INSTALL_COMMAND_FROM_CERTIFICATE is "0" or false. If reading throws, the earlier
     // value is kept.
