@@ -21,12 +21,12 @@ public static class ExtractTools
   /// Extracts every entry of an embedded zip resource under destination, reporting one step per
   /// entry. It then checks the result on disk.
   /// </summary>
-  public static async Task ExtractAsync([Localizable(false)] string url, string destination, Func<IProgressTracker> extractTracker, CancellationToken ct)
+  public static async Task ExtractAsync([Localizable(false)] string resourceName, string destination, Func<IProgressTracker> extractTracker, CancellationToken ct)
   {
     var progressTracker = extractTracker.Invoke();
 
-    using Stream resourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(url) ??
-                            throw new InvalidOperationException("Failed to find embedded resource with path " + url);
+    using Stream resourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName) ??
+                            throw new InvalidOperationException("Failed to find embedded resource with path " + resourceName);
 
     using var zipArchive = new ZipArchive(resourceStream);
 
@@ -67,7 +67,7 @@ public static class ExtractTools
     // the counts differ.
     var filesInDirectoryAfterExtraction = FileUtils.GetNumberOfFilesInDirectoryRecursive(destination);
     if (filesInDirectoryAfterExtraction != numberOfFiles)
-      throw new IOException("Invalid number of files in directory '" + destination + "'\nafter extracting " + url + ".\n" + $"Counted files in archive: {numberOfFiles}\n" + $"Files in directory after extraction: {filesInDirectoryAfterExtraction}");
+      throw new IOException("Invalid number of files in directory '" + destination + "'\nafter extracting " + resourceName + ".\n" + $"Counted files in archive: {numberOfFiles}\n" + $"Files in directory after extraction: {filesInDirectoryAfterExtraction}");
   }
 
   /// <summary>
