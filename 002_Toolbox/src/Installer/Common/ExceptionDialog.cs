@@ -41,7 +41,7 @@ public static class ExceptionDialog
 
       // A click on the log link opens Explorer with the log file selected, any other link (the
       // support link) opens in the browser. Failures to start them are ignored.
-      extraButtonCommand: link =>
+      hyperlinkClickCommand: link =>
       {
         try
         {

@@ -18,15 +18,15 @@ public static class NativeTaskDialog
   private static readonly IntPtr TD_INFORMATION_ICON = new(0xFFFD);
 
   /// <summary>
-  /// A click on a link runs extraButtonCommand with the link's href.
+  /// A click on a link runs hyperlinkClickCommand with the link's href.
   /// </summary>
   public static void Show(string title, string text, string? extraButtonText = null, string? extraInformationText = null,
-    string? footerText = null, Action<string>? extraButtonCommand = null)
+    string? footerText = null, Action<string>? hyperlinkClickCommand = null)
   {
     TaskDialogCallback callback = (_, notification, _, lParam, _) =>
     {
       if (notification == TDN_HYPERLINK_CLICKED)
-        extraButtonCommand?.Invoke(Marshal.PtrToStringUni(lParam) ?? "");
+        hyperlinkClickCommand?.Invoke(Marshal.PtrToStringUni(lParam) ?? "");
       return 0;
     };
 
