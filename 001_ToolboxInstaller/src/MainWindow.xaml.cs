@@ -41,8 +41,7 @@ public partial class MainWindow : MainWindowBase
     {
       // Failures from either page are unwrapped when they come as an AggregateException. The
       // window closes in every case.
-      var aggregateException = e as AggregateException;
-      IReadOnlyCollection<Exception>? exceptions = aggregateException?.InnerExceptions;
+      IReadOnlyCollection<Exception>? exceptions = (e as AggregateException)?.InnerExceptions;
       exceptions ??= new List<Exception> { e };
       HandleCurrentExceptions(exceptions);
     }

@@ -295,9 +295,9 @@ namespace Toolbox.Installer.Common
         {
             var tasks = new List<Task>();
             var files = Directory.GetFiles(path, mask);
-            foreach (var @file in files)
+            foreach (var file in files)
             {
-                var age = DateTime.Now - new FileInfo(@file).LastWriteTime;
+                var age = DateTime.Now - new FileInfo(file).LastWriteTime;
                 if (age <= minimumAge) continue;
 
                 Log.Information($"File {file} is too old ({age}) and scheduled for deletion");
@@ -305,7 +305,7 @@ namespace Toolbox.Installer.Common
                 {
                     try
                     {
-                        File.Delete(@file);
+                        File.Delete(file);
                     }
                     catch (Exception e)
                     {
